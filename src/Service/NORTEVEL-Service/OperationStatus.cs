@@ -1,0 +1,7 @@
+public enum OperationStatus
+{
+	Pending,
+	Success,
+	Failed,
+	Timeout
+}
