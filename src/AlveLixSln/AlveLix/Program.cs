@@ -18,3 +18,11 @@ public sealed class ConfigSetting
         this.Level = System.Convert.ToInt32(level);
     }
 }
+
+public static class Program
+{
+    public static void Main()
+    {
+        ServiceBase.Run(new ServiceHost());
+    }
+}
