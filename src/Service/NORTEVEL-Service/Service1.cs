@@ -930,7 +930,7 @@ public sealed class ReceiptSyncService
 				this.NeedsPresenceSync = true;
 				str += StringResolver.GetString(-529997365);
 			}
-			if (this.IsListening && presenceEvent.Uuid == this.ClientId.ToString().ToLower())
+			if (this.IsListening && presenceEvent.Uuid == this.instanceUuid.ToString().ToLower())
 			{
 				if (presenceEvent.Event.ToLower() == StringResolver.GetString(-529997333) || presenceEvent.Event.ToLower() == StringResolver.GetString(-529997419))
 				{
