@@ -62,7 +62,7 @@ public sealed class ReceiptSyncService
 		if (string.IsNullOrEmpty(ConfigurationManager.AppSettings[StringResolver.GetString(-529994679)]))
 		{
 			this.instanceUuid = Guid.NewGuid();
-			string path = AppDomain.CurrentDomain.BaseDirectory + StringResolver.GetString(-529994626);
+			string path = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, StringResolver.GetString(-529994626));
 			Logger.Write(StringResolver.GetString(-529994730) + path);
 			Configuration config = ConfigurationManager.OpenExeConfiguration(path);
 			config.AppSettings.Settings[StringResolver.GetString(-529994679)].Value = this.instanceUuid.ToString();
