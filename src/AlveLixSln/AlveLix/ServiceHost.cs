@@ -8,6 +8,8 @@ using PubnubApi;
 
 public class ServiceHost : ServiceBase
 {
+    private Thread worker;
+
     public ServiceHost()
     {
         this.ServiceName = "AlveLix";
@@ -16,12 +18,14 @@ public class ServiceHost : ServiceBase
     protected override void OnStart(string[] args)
     {
         ReceiptSyncService.IsRunning = true;
-        new Thread(this.RunWorker) { IsBackground = true }.Start();
+        this.worker = new Thread(this.RunWorker) { IsBackground = true };
+        this.worker.Start();
     }
 
     protected override void OnStop()
     {
         ReceiptSyncService.IsRunning = false;
+        this.worker.Join(TimeSpan.FromSeconds(20));
     }
 
     private void RunWorker()
