@@ -43,7 +43,7 @@ public sealed class JobTests : IClassFixture<StandIns>, IDisposable
 
     private TestHost Start()
     {
-        AppDomainSetup setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/') + "/", ConfigurationFile = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile };
+        AppDomainSetup setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile };
         AppDomain domain = AppDomain.CreateDomain("host" + this.hosts.Count, null, setup);
         TestHost host = (TestHost)domain.CreateInstanceAndUnwrap(typeof(TestHost).Assembly.FullName, typeof(TestHost).FullName);
         this.hosts.Add(host);
