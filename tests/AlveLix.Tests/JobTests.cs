@@ -17,7 +17,7 @@ public sealed class JobTests : IClassFixture<StandIns>, IDisposable
             this.OnStart(null);
         }
 
-        public void Stop()
+        public new void Stop()
         {
             this.OnStop();
         }

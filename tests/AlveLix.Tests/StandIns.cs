@@ -25,6 +25,7 @@ public sealed class StandIns : IDisposable
         this.Start(Path.Combine(dir, "PubnubServer.exe") + " 8091", 8091);
         this.Start(Path.Combine(dir, "SqlServer.exe") + " 1433 " + db + " " + Path.Combine(dir, "Schema.sql"), 1433);
         StandIns.Execute("INSERT INTO SystemData (DB_Serial) VALUES ('1')");
+        AppDomain.CurrentDomain.ProcessExit += (sender, e) => this.Dispose();
     }
 
     private void Start(string arguments, int port)
@@ -46,7 +47,7 @@ public sealed class StandIns : IDisposable
 
     public void Dispose()
     {
-        foreach (Process process in this.processes)
+        foreach (Process process in this.processes.Where(p => !p.HasExited))
             process.Kill();
     }
 
