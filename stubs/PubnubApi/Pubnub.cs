@@ -335,7 +335,8 @@ namespace PubnubApi
                         this.poller = null;
                     generation = this.generation;
                 }
-                if (set.Length == 0)
+                // At shutdown Mono turns the abort of a pending request into a WebException: end here.
+                if (set.Length == 0 || Environment.HasShutdownStarted)
                     return;
                 JToken answer = null;
                 try
