@@ -30,7 +30,7 @@ public sealed class StandIns : IDisposable
 
     private void Start(string arguments, int port)
     {
-        this.processes.Add(Process.Start(new ProcessStartInfo("mono", arguments) { UseShellExecute = false, RedirectStandardOutput = true }));
+        this.processes.Add(Process.Start(new ProcessStartInfo("mono", arguments) { UseShellExecute = false }));
         Assert.True(StandIns.WaitUntil(() =>
         {
             try
