@@ -967,7 +967,6 @@ public sealed class ReceiptSyncService
 
 	public void HandleHereNowResult(PNHereNowResult result, PNStatus status)
 	{
-		this.hereNowStatus = OperationStatus.Success;
 		string str = string.Empty;
 		try
 		{
@@ -977,6 +976,7 @@ public sealed class ReceiptSyncService
 				this.hereNowStatus = OperationStatus.Failed;
 				return;
 			}
+			this.hereNowStatus = OperationStatus.Success;
 			str = StringResolver.GetString(-529997265);
 			DateTime now = DateTime.Now;
 			DateTime earliestJoin = DateTime.Now;
