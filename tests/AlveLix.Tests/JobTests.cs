@@ -137,6 +137,7 @@ public sealed class JobTests : IClassFixture<StandIns>, IDisposable
                 {
                 }
             }).Start();
+            StandIns.Publish(this.channel, "{\"mmsid\":4,\"received\":\"2026121109\",\"sender\":\"0412345678\",\"msgid\":76,\"subject\":\"Hi\",\"month\":\"12\",\"url\":\"http://localhost:18093/pic.jpg\"}");
             StandIns.Publish(this.channel, "{\"mmsid\":5,\"received\":\"20261211093000\",\"sender\":\"0412345678\",\"msgid\":77,\"subject\":\"Hello\",\"month\":\"12\",\"url\":\"http://localhost:18093/pic.jpg\"}");
             this.Start();
             Assert.True(StandIns.WaitUntil(() => StandIns.Scalar("SELECT Image FROM MMSMsg") != null));

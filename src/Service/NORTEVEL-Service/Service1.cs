@@ -617,9 +617,9 @@ public sealed class ReceiptSyncService
 		{
 			str1 += StringResolver.GetString(-529994818) + item.GetId() + StringResolver.GetString(-529996736) + item.GetMessage() + StringResolver.GetString(-529996687) + item.GetMonth() + StringResolver.GetString(-529996691) + item.GetSubject() + StringResolver.GetString(-529996800) + item.GetUrl() + StringResolver.GetString(-529996746) + item.GetMobileNo() + StringResolver.GetString(-529996760) + item.GetDate() + StringResolver.GetString(-529995407);
 			count++;
-			DateTime dateTime = new DateTime(Convert.ToInt32(item.GetDate().Substring(0, 4)), Convert.ToInt32(item.GetDate().Substring(4, 2)), Convert.ToInt32(item.GetDate().Substring(6, 2)), Convert.ToInt32(item.GetDate().Substring(8, 2)), Convert.ToInt32(item.GetDate().Substring(10, 2)), Convert.ToInt32(item.GetDate().Substring(12, 2)));
 			try
 			{
+				DateTime dateTime = new DateTime(Convert.ToInt32(item.GetDate().Substring(0, 4)), Convert.ToInt32(item.GetDate().Substring(4, 2)), Convert.ToInt32(item.GetDate().Substring(6, 2)), Convert.ToInt32(item.GetDate().Substring(8, 2)), Convert.ToInt32(item.GetDate().Substring(10, 2)), Convert.ToInt32(item.GetDate().Substring(12, 2)));
 				ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 				byte[] buffer;
 				using (WebClient wc = new WebClient())
