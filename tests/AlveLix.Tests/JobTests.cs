@@ -110,6 +110,7 @@ public sealed class JobTests : IClassFixture<StandIns>, IDisposable
     {
         string timetoken = StandIns.Publish(this.channel, Sms(12, "20261211093000", "Delivered"));
         StandIns.Execute("UPDATE SystemData SET PNDeliveryReceiptTimeToken = '" + timetoken + "'");
+        StandIns.Publish(this.channel, Sms(12, "20261211093000", "Delivered").Replace("901", "null"));
         StandIns.Publish(this.channel, Sms(13, "20261211093000", "Delivered"));
         this.Start();
         Assert.True(StandIns.WaitUntil(() => !timetoken.Equals(StoredTimetoken())));

@@ -1064,41 +1064,48 @@ public sealed class ReceiptSyncService
 					this.historyStart = result.Messages.Last().Timetoken;
 					foreach (PNHistoryItemResult pnHistory in result.Messages)
 					{
-						foreach (string item in Regex.Replace(((object)(pnHistory.Entry)).ToString().ToLower(), StringResolver.GetString(-529995793), string.Empty).Replace(StringResolver.GetString(-529995874), string.Empty).Split(new string[]
+						try
 						{
-							StringResolver.GetString(-529995898)
-						}, StringSplitOptions.RemoveEmptyEntries))
-						{
-							message_ = item.Replace(StringResolver.GetString(-529995892), string.Empty).Replace(StringResolver.GetString(-529995852), string.Empty).Trim();
-
-							if (message_.Contains(StringResolver.GetString(-529995844)) && message_.Contains(StringResolver.GetString(-529995858)) &&
-									message_.Contains(StringResolver.GetString(-529997757)) && message_.Contains(StringResolver.GetString(-529997701)) &&
-									message_.Contains(StringResolver.GetString(-529997717)) || message_.Contains(StringResolver.GetString(-529997808)) &&
-									message_.Contains(StringResolver.GetString(-529997817)) && message_.Contains(StringResolver.GetString(-529997776)) &&
-									message_.Contains(StringResolver.GetString(-529997784)) && message_.Contains(StringResolver.GetString(-529997605)) &&
-									message_.Contains(StringResolver.GetString(-529997627)) && message_.Contains(StringResolver.GetString(-529997573)))
+							foreach (string item in Regex.Replace(((object)(pnHistory.Entry)).ToString().ToLower(), StringResolver.GetString(-529995793), string.Empty).Replace(StringResolver.GetString(-529995874), string.Empty).Split(new string[]
 							{
-								if (message_.IndexOf(StringResolver.GetString(-529996136)) != 0)
-									message_ = StringResolver.GetString(-529996136) + message_;
-								if (!message_.Contains(StringResolver.GetString(-529996160)))
-									message_ += StringResolver.GetString(-529996160);
-								if (message_.Contains(StringResolver.GetString(-529995844)))
+								StringResolver.GetString(-529995898)
+							}, StringSplitOptions.RemoveEmptyEntries))
+							{
+								message_ = item.Replace(StringResolver.GetString(-529995892), string.Empty).Replace(StringResolver.GetString(-529995852), string.Empty).Trim();
+
+								if (message_.Contains(StringResolver.GetString(-529995844)) && message_.Contains(StringResolver.GetString(-529995858)) &&
+										message_.Contains(StringResolver.GetString(-529997757)) && message_.Contains(StringResolver.GetString(-529997701)) &&
+										message_.Contains(StringResolver.GetString(-529997717)) || message_.Contains(StringResolver.GetString(-529997808)) &&
+										message_.Contains(StringResolver.GetString(-529997817)) && message_.Contains(StringResolver.GetString(-529997776)) &&
+										message_.Contains(StringResolver.GetString(-529997784)) && message_.Contains(StringResolver.GetString(-529997605)) &&
+										message_.Contains(StringResolver.GetString(-529997627)) && message_.Contains(StringResolver.GetString(-529997573)))
 								{
-									Dictionary<string, object> dictionary = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(message_);
-									SmsReceipt smsReceipt = new SmsReceipt(Convert.ToInt32(dictionary[StringResolver.GetString(-529995844)].ToString()), dictionary[StringResolver.GetString(-529995858)].ToString(), dictionary[StringResolver.GetString(-529997757)].ToString(), Convert.ToInt32(dictionary[StringResolver.GetString(-529997701)].ToString()),
-										dictionary[StringResolver.GetString(-529997717)].ToString());
-									this.historySmsQueue.Enqueue(smsReceipt);
-									str = str + StringResolver.GetString(-529990406) + smsReceipt.GetId() + StringResolver.GetString(-529997648) + smsReceipt.GetDate() + StringResolver.GetString(-529995640) + smsReceipt.GetMobileNo() + StringResolver.GetString(-529995615) + smsReceipt.GetStatus() + StringResolver.GetString(-529995427) + smsReceipt.GetMessage();
-								}
-								else
-								{
-									Dictionary<string, object> dictionary = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(message_);
-									MmsReceipt mmsReceipt = new MmsReceipt(Convert.ToInt32(dictionary[StringResolver.GetString(-529997808)].ToString()), dictionary[StringResolver.GetString(-529997817)].ToString(), dictionary[StringResolver.GetString(-529997776)].ToString(), Convert.ToInt32(dictionary[StringResolver.GetString(-529997784)].ToString()),
-										dictionary[StringResolver.GetString(-529997605)].ToString(), dictionary[StringResolver.GetString(-529997627)].ToString(), dictionary[StringResolver.GetString(-529997573)].ToString());
-									this.historyMmsQueue.Enqueue(mmsReceipt);
-									str = str + StringResolver.GetString(-529997657) + mmsReceipt.GetId() + StringResolver.GetString(-529996736) + mmsReceipt.GetMessage() + StringResolver.GetString(-529996687) + mmsReceipt.GetMonth() + StringResolver.GetString(-529996691) + mmsReceipt.GetSubject() + StringResolver.GetString(-529996800) + mmsReceipt.GetUrl() + StringResolver.GetString(-529996746) + mmsReceipt.GetMobileNo() + StringResolver.GetString(-529996760) + mmsReceipt.GetDate();
+									if (message_.IndexOf(StringResolver.GetString(-529996136)) != 0)
+										message_ = StringResolver.GetString(-529996136) + message_;
+									if (!message_.Contains(StringResolver.GetString(-529996160)))
+										message_ += StringResolver.GetString(-529996160);
+									if (message_.Contains(StringResolver.GetString(-529995844)))
+									{
+										Dictionary<string, object> dictionary = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(message_);
+										SmsReceipt smsReceipt = new SmsReceipt(Convert.ToInt32(dictionary[StringResolver.GetString(-529995844)].ToString()), dictionary[StringResolver.GetString(-529995858)].ToString(), dictionary[StringResolver.GetString(-529997757)].ToString(), Convert.ToInt32(dictionary[StringResolver.GetString(-529997701)].ToString()),
+											dictionary[StringResolver.GetString(-529997717)].ToString());
+										this.historySmsQueue.Enqueue(smsReceipt);
+										str = str + StringResolver.GetString(-529990406) + smsReceipt.GetId() + StringResolver.GetString(-529997648) + smsReceipt.GetDate() + StringResolver.GetString(-529995640) + smsReceipt.GetMobileNo() + StringResolver.GetString(-529995615) + smsReceipt.GetStatus() + StringResolver.GetString(-529995427) + smsReceipt.GetMessage();
+									}
+									else
+									{
+										Dictionary<string, object> dictionary = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(message_);
+										MmsReceipt mmsReceipt = new MmsReceipt(Convert.ToInt32(dictionary[StringResolver.GetString(-529997808)].ToString()), dictionary[StringResolver.GetString(-529997817)].ToString(), dictionary[StringResolver.GetString(-529997776)].ToString(), Convert.ToInt32(dictionary[StringResolver.GetString(-529997784)].ToString()),
+											dictionary[StringResolver.GetString(-529997605)].ToString(), dictionary[StringResolver.GetString(-529997627)].ToString(), dictionary[StringResolver.GetString(-529997573)].ToString());
+										this.historyMmsQueue.Enqueue(mmsReceipt);
+										str = str + StringResolver.GetString(-529997657) + mmsReceipt.GetId() + StringResolver.GetString(-529996736) + mmsReceipt.GetMessage() + StringResolver.GetString(-529996687) + mmsReceipt.GetMonth() + StringResolver.GetString(-529996691) + mmsReceipt.GetSubject() + StringResolver.GetString(-529996800) + mmsReceipt.GetUrl() + StringResolver.GetString(-529996746) + mmsReceipt.GetMobileNo() + StringResolver.GetString(-529996760) + mmsReceipt.GetDate();
+									}
 								}
 							}
+						}
+						catch (Exception ex)
+						{
+							Logger.Write(StringResolver.GetString(-529990284) + str + StringResolver.GetString(-529990628) + ex.ToString());
 						}
 					}
 					Thread.Sleep(50);
