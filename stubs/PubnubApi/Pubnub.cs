@@ -1,5 +1,5 @@
 // Stand-in for PubNub's C# SDK (PubnubApi), which NuGet here does not serve: only the members that
-// ReceiptSyncService (src/Service1.cs) calls, talking plain HTTP+JSON to the
+// ReceiptSyncService (src/ReceiptSyncService.cs) calls, talking plain HTTP+JSON to the
 // in-memory broker stubs/PubnubServer at PNConfiguration.Origin. Timetokens are 100 ns units since 1970.
 using System;
 using System.Collections.Generic;
