@@ -11,8 +11,8 @@ using System.Data.Entity.Validation;
 [RunInstaller(true)]
 public sealed class ServiceHostInstaller : System.Configuration.Install.Installer
 {
-    private IContainer components = (IContainer)null;
-    private ServiceProcessInstaller serviceProcessInstaller2;
+    private IContainer components = null;
+    private ServiceProcessInstaller serviceProcessInstaller;
     private ServiceInstaller serviceInstaller;
 
     public ServiceHostInstaller()
@@ -27,19 +27,19 @@ public sealed class ServiceHostInstaller : System.Configuration.Install.Installe
     }
     private void InitializeComponent()
     {
-        this.serviceProcessInstaller2 = new ServiceProcessInstaller();
+        this.serviceProcessInstaller = new ServiceProcessInstaller();
         this.serviceInstaller = new ServiceInstaller();
-        this.serviceProcessInstaller2.Account = ServiceAccount.LocalSystem;
-        this.serviceProcessInstaller2.Password = (string)null;
-        this.serviceProcessInstaller2.Username = (string)null;
+        this.serviceProcessInstaller.Account = ServiceAccount.LocalSystem;
+        this.serviceProcessInstaller.Password = null;
+        this.serviceProcessInstaller.Username = null;
         this.serviceInstaller.Description = "AlveLix_Description";
         this.serviceInstaller.DisplayName = "AlveLix";
         this.serviceInstaller.ServiceName = "AlveLix";
         this.serviceInstaller.StartType = ServiceStartMode.Automatic;
         this.Installers.AddRange(new System.Configuration.Install.Installer[2]
         {
-    (System.Configuration.Install.Installer) this.serviceProcessInstaller2,
-    (System.Configuration.Install.Installer) this.serviceInstaller
+            this.serviceProcessInstaller,
+            this.serviceInstaller
         });
     }
 }
