@@ -291,12 +291,12 @@ public sealed class ReceiptSyncService
 			if (this.NeedsPresenceSync)
 			{
 				DateTime now = DateTime.Now;
-				string str = StringResolver.GetString(-529994080);
+				string log = StringResolver.GetString(-529994080);
 				this.hereNowCompleted = false;
 				this.hereNowStatus = OperationStatus.Pending;
 				try
 				{
-					str += StringResolver.GetString(-529993915);
+					log += StringResolver.GetString(-529993915);
 
 					pubnub.HereNow().Channels(new string[] { this.CurrentChannel }).IncludeState(true).IncludeUUIDs(true).Async(new PNHereNowResultEx((x, y) => HandleHereNowResult(x, y)));
 					int timeout = 0;
@@ -316,8 +316,8 @@ public sealed class ReceiptSyncService
 
 					if (this.hereNowStatus == OperationStatus.Success)
 					{
-						str += StringResolver.GetString(-529993966);
-						Logger.Write(str, now.ToString(StringResolver.GetString(-529993971)), now.ToString(StringResolver.GetString(-529993950)) + StringResolver.GetString(-529993771) + DateTime.Now.ToString(StringResolver.GetString(-529993950)));
+						log += StringResolver.GetString(-529993966);
+						Logger.Write(log, now.ToString(StringResolver.GetString(-529993971)), now.ToString(StringResolver.GetString(-529993950)) + StringResolver.GetString(-529993771) + DateTime.Now.ToString(StringResolver.GetString(-529993950)));
 						this.NeedsPresenceSync = false;
 						while (!this.hereNowCompleted)
 						{
@@ -326,8 +326,8 @@ public sealed class ReceiptSyncService
 					}
 					else
 					{
-						str += StringResolver.GetString(-529993789);
-						Logger.Write(str, now.ToString(StringResolver.GetString(-529993971)), now.ToString(StringResolver.GetString(-529993950)) + StringResolver.GetString(-529993771) + DateTime.Now.ToString(StringResolver.GetString(-529993950)));
+						log += StringResolver.GetString(-529993789);
+						Logger.Write(log, now.ToString(StringResolver.GetString(-529993971)), now.ToString(StringResolver.GetString(-529993950)) + StringResolver.GetString(-529993771) + DateTime.Now.ToString(StringResolver.GetString(-529993950)));
 					}
 				}
 				catch
@@ -539,9 +539,9 @@ public sealed class ReceiptSyncService
 	private void SaveSmsReceipts(List<SmsReceipt> receipts, ref ReceiptDbContext context)
 	{
 		int count = 0;
-		string str1 = string.Empty;
+		string log = string.Empty;
 		Logger.Write(StringResolver.GetString(-529995724) + receipts.Count + StringResolver.GetString(-529995738));
-		str1 = string.Empty;
+		log = string.Empty;
 		DateTime now = DateTime.Now;
 
 		receipts = receipts.Distinct().ToList();
@@ -555,10 +555,10 @@ public sealed class ReceiptSyncService
 		context.Configuration.ValidateOnSaveEnabled = false;
 		foreach (SmsReceipt item in receipts)
 		{
-			str1 += StringResolver.GetString(-529995535) + item.GetId() + StringResolver.GetString(-529995628) + item.GetDate() + StringResolver.GetString(-529995640) + item.GetMobileNo() + StringResolver.GetString(-529995615) + item.GetStatus() + StringResolver.GetString(-529995427) + item.GetMessage() + StringResolver.GetString(-529995407);
+			log += StringResolver.GetString(-529995535) + item.GetId() + StringResolver.GetString(-529995628) + item.GetDate() + StringResolver.GetString(-529995640) + item.GetMobileNo() + StringResolver.GetString(-529995615) + item.GetStatus() + StringResolver.GetString(-529995427) + item.GetMessage() + StringResolver.GetString(-529995407);
 			if (existingIds.Contains(item.GetId()) && item.GetDate().Length >= 14)
 			{
-				str1 += StringResolver.GetString(-529995393);
+				log += StringResolver.GetString(-529995393);
 				count++;
 				DateTime universalTime = new DateTime(Convert.ToInt32(item.GetDate().Substring(0, 4)), Convert.ToInt32(item.GetDate().Substring(4, 2)), Convert.ToInt32(item.GetDate().Substring(6, 2)), Convert.ToInt32(item.GetDate().Substring(8, 2)), Convert.ToInt32(item.GetDate().Substring(10, 2)), Convert.ToInt32(item.GetDate().Substring(12, 2)), DateTimeKind.Utc);
 				DateTime localTime = universalTime.ToLocalTime();
@@ -577,45 +577,45 @@ public sealed class ReceiptSyncService
 					if (item.GetStatus().ToLower().Trim() == StringResolver.GetString(-529995488) || item.GetStatus().ToLower().Trim() == StringResolver.GetString(-529995480)
 						|| item.GetStatus().ToLower().Trim() == StringResolver.GetString(-529995312) || item.GetStatus().ToLower().Trim() == StringResolver.GetString(-529995304))
 					{
-						str1 += StringResolver.GetString(-529995328);
+						log += StringResolver.GetString(-529995328);
 						try
 						{
-							string sql_ = StringResolver.GetString(-529995183) + DateTime.Now.ToString(StringResolver.GetString(-529995235)) + StringResolver.GetString(-529995207) + item.GetId().ToString() + StringResolver.GetString(-529995222) + item.GetId().ToString() + StringResolver.GetString(-529995052);
-							context.Database.ExecuteSqlCommand(sql_);
+							string sql = StringResolver.GetString(-529995183) + DateTime.Now.ToString(StringResolver.GetString(-529995235)) + StringResolver.GetString(-529995207) + item.GetId().ToString() + StringResolver.GetString(-529995222) + item.GetId().ToString() + StringResolver.GetString(-529995052);
+							context.Database.ExecuteSqlCommand(sql);
 						}
 						catch
 						{
-							str1 += StringResolver.GetString(-529995039);
+							log += StringResolver.GetString(-529995039);
 						}
 					}
 				if (count % 300 == 0)
 				{
-					str1 += StringResolver.GetString(-529994883);
+					log += StringResolver.GetString(-529994883);
 					context.SaveChanges();
 					Thread.Sleep(new TimeSpan(0, 0, 1));
 				}
 			}
 			else
-				str1 += StringResolver.GetString(-529994953);
+				log += StringResolver.GetString(-529994953);
 		}
-		str1 += StringResolver.GetString(-529994786);
+		log += StringResolver.GetString(-529994786);
 		context.SaveChanges();
-		Logger.Write(str1, now.ToString(StringResolver.GetString(-529993971)), now.ToString(StringResolver.GetString(-529993950)) + StringResolver.GetString(-529993771) + DateTime.Now.ToString(StringResolver.GetString(-529993950)));
+		Logger.Write(log, now.ToString(StringResolver.GetString(-529993971)), now.ToString(StringResolver.GetString(-529993950)) + StringResolver.GetString(-529993771) + DateTime.Now.ToString(StringResolver.GetString(-529993950)));
 	}
 
 	private void SaveMmsReceipts(List<MmsReceipt> receipts, ref ReceiptDbContext context)
 	{
-		string str1 = string.Empty;
+		string log = string.Empty;
 		int count = 0;
 		Logger.Write(StringResolver.GetString(-529995724) + receipts.Count + StringResolver.GetString(-529994854));
-		str1 = string.Empty;
+		log = string.Empty;
 		DateTime now = DateTime.Now;
 
 		receipts = receipts.Distinct().ToList();
 
 		foreach (MmsReceipt item in receipts)
 		{
-			str1 += StringResolver.GetString(-529994818) + item.GetId() + StringResolver.GetString(-529996736) + item.GetMessage() + StringResolver.GetString(-529996687) + item.GetMonth() + StringResolver.GetString(-529996691) + item.GetSubject() + StringResolver.GetString(-529996800) + item.GetUrl() + StringResolver.GetString(-529996746) + item.GetMobileNo() + StringResolver.GetString(-529996760) + item.GetDate() + StringResolver.GetString(-529995407);
+			log += StringResolver.GetString(-529994818) + item.GetId() + StringResolver.GetString(-529996736) + item.GetMessage() + StringResolver.GetString(-529996687) + item.GetMonth() + StringResolver.GetString(-529996691) + item.GetSubject() + StringResolver.GetString(-529996800) + item.GetUrl() + StringResolver.GetString(-529996746) + item.GetMobileNo() + StringResolver.GetString(-529996760) + item.GetDate() + StringResolver.GetString(-529995407);
 			count++;
 			try
 			{
@@ -646,17 +646,17 @@ public sealed class ReceiptSyncService
 					(object) DateTime.Now.ToString(StringResolver.GetString(-529995235)),
 					(object) StringResolver.GetString(-529996543)
 				};
-				string sql_ = string.Concat(objArray);
-				context.Database.ExecuteSqlCommand(sql_, imageParameter);
+				string sql = string.Concat(objArray);
+				context.Database.ExecuteSqlCommand(sql, imageParameter);
 			}
 			catch (Exception ex)
 			{
-				str1 = str1 + StringResolver.GetString(-529996530) + ex.ToString();
+				log = log + StringResolver.GetString(-529996530) + ex.ToString();
 			}
 			if (count % 50 == 0)
 				Thread.Sleep(new TimeSpan(0, 0, 1));
 		}
-		Logger.Write(str1, now.ToString(StringResolver.GetString(-529993971)), now.ToString(StringResolver.GetString(-529993950)) + StringResolver.GetString(-529993771) + DateTime.Now.ToString(StringResolver.GetString(-529993950)));
+		Logger.Write(log, now.ToString(StringResolver.GetString(-529993971)), now.ToString(StringResolver.GetString(-529993950)) + StringResolver.GetString(-529993771) + DateTime.Now.ToString(StringResolver.GetString(-529993950)));
 	}
 
 	private static string EscapeSqlLiteral(object value)
@@ -691,40 +691,40 @@ public sealed class ReceiptSyncService
 
 	private long LoadStoredTimetoken(ref ReceiptDbContext context)
 	{
-		long num = 0L;
-		bool flag = false;
-		while (!flag)
+		long timetoken = 0L;
+		bool loaded = false;
+		while (!loaded)
 		{
 			try
 			{
-				string str = context.SystemDatas.First<SystemData>().PNDeliveryReceiptTimeToken;
-				if (!string.IsNullOrWhiteSpace(str))
-					num = Convert.ToInt64(str);
-				flag = true;
-				Logger.Write(StringResolver.GetString(-529996339) + str);
+				string stored = context.SystemDatas.First<SystemData>().PNDeliveryReceiptTimeToken;
+				if (!string.IsNullOrWhiteSpace(stored))
+					timetoken = Convert.ToInt64(stored);
+				loaded = true;
+				Logger.Write(StringResolver.GetString(-529996339) + stored);
 			}
 			catch
 			{ }
-			if (!flag)
+			if (!loaded)
 				Thread.Sleep(new TimeSpan(0, 1, 0));
 		}
-		++num;
-		return num;
+		++timetoken;
+		return timetoken;
 	}
 
 	private void StoreTimetoken(long timetoken, ref ReceiptDbContext context)
 	{
-		bool flag = false;
-		while (!flag)
+		bool stored = false;
+		while (!stored)
 		{
 			try
 			{
 				context.SaveDeliveryReceiptTimeToken(timetoken.ToString());
-				flag = true;
+				stored = true;
 				Logger.Write(StringResolver.GetString(-529996392) + timetoken.ToString());
 			}
 			catch { }
-			if (!flag)
+			if (!stored)
 				Thread.Sleep(new TimeSpan(0, 1, 0));
 		}
 	}
@@ -777,9 +777,9 @@ public sealed class ReceiptSyncService
 							break;
 					}
 				}
-				catch (Exception ex_)
+				catch (Exception ex)
 				{
-					Logger.Write(StringResolver.GetString(-529996250) + ex_.ToString());
+					Logger.Write(StringResolver.GetString(-529996250) + ex.ToString());
 				}
 				return;
 			}
@@ -807,9 +807,9 @@ public sealed class ReceiptSyncService
 						break;
 				}
 			}
-			catch (Exception ex_)
+			catch (Exception ex)
 			{
-				Logger.Write(StringResolver.GetString(-529996250) + ex_.ToString());
+				Logger.Write(StringResolver.GetString(-529996250) + ex.ToString());
 			}
 		}
 	}
@@ -835,9 +835,9 @@ public sealed class ReceiptSyncService
 					break;
 			}
 		}
-		catch (Exception ex_)
+		catch (Exception ex)
 		{
-			Logger.Write(StringResolver.GetString(-529996250) + ex_.ToString());
+			Logger.Write(StringResolver.GetString(-529996250) + ex.ToString());
 		}
 	}
 
@@ -847,12 +847,12 @@ public sealed class ReceiptSyncService
 		{
 			try
 			{
-				string message_ = result.Message.ToString();
-				if (message_.Contains(StringResolver.GetString(-529996136)) && message_.Contains(StringResolver.GetString(-529996160))
-					&& message_.Contains(StringResolver.GetString(-529996152)))
+				string message = result.Message.ToString();
+				if (message.Contains(StringResolver.GetString(-529996136)) && message.Contains(StringResolver.GetString(-529996160))
+					&& message.Contains(StringResolver.GetString(-529996152)))
 				{
-					Dictionary<string, object> item1 = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(message_);
-					ConfigSetting setting = new ConfigSetting(item1[StringResolver.GetString(-529996107)].ToString(), item1[StringResolver.GetString(-529996128)].ToString(), item1[StringResolver.GetString(-529995950)].ToString(), item1[StringResolver.GetString(-529996152)].ToString());
+					Dictionary<string, object> dictionary = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(message);
+					ConfigSetting setting = new ConfigSetting(dictionary[StringResolver.GetString(-529996107)].ToString(), dictionary[StringResolver.GetString(-529996128)].ToString(), dictionary[StringResolver.GetString(-529995950)].ToString(), dictionary[StringResolver.GetString(-529996152)].ToString());
 					if (new Guid(setting.Name) == this.ClientId && !setting.Enabled)
 					{
 						if (!string.IsNullOrWhiteSpace(setting.Value) && setting.Value.Trim().Length != 7)
@@ -870,47 +870,47 @@ public sealed class ReceiptSyncService
 		{
 			try
 			{
-				string str = StringResolver.GetString(-529995995) + result.Message.ToString();
+				string log = StringResolver.GetString(-529995995) + result.Message.ToString();
 				DateTime now = DateTime.Now;
 				if (this.IsListening)
 				{
-					foreach (string json_ in Regex.Replace(result.Message.ToString(), StringResolver.GetString(-529995793), string.Empty).Replace(StringResolver.GetString(-529995874), string.Empty).Split(new string[] { StringResolver.GetString(-529995898) }, StringSplitOptions.RemoveEmptyEntries))
+					foreach (string json in Regex.Replace(result.Message.ToString(), StringResolver.GetString(-529995793), string.Empty).Replace(StringResolver.GetString(-529995874), string.Empty).Split(new string[] { StringResolver.GetString(-529995898) }, StringSplitOptions.RemoveEmptyEntries))
 					{
-						string message_ = json_.ToLower().Replace(StringResolver.GetString(-529995892), string.Empty).Replace(StringResolver.GetString(-529995852), string.Empty).Trim();
+						string message = json.ToLower().Replace(StringResolver.GetString(-529995892), string.Empty).Replace(StringResolver.GetString(-529995852), string.Empty).Trim();
 
-						if (!(message_.Contains(StringResolver.GetString(-529995844)) && message_.Contains(StringResolver.GetString(-529995858))
-							&& message_.Contains(StringResolver.GetString(-529997757)) && message_.Contains(StringResolver.GetString(-529997701))
-							&& message_.Contains(StringResolver.GetString(-529997717))
-							|| message_.Contains(StringResolver.GetString(-529997808)) && message_.Contains(StringResolver.GetString(-529997817))
-							&& message_.Contains(StringResolver.GetString(-529997776)) && message_.Contains(StringResolver.GetString(-529997784))
-							&& message_.Contains(StringResolver.GetString(-529997605)) && message_.Contains(StringResolver.GetString(-529997627))
-							&& message_.Contains(StringResolver.GetString(-529997573))))
+						if (!(message.Contains(StringResolver.GetString(-529995844)) && message.Contains(StringResolver.GetString(-529995858))
+							&& message.Contains(StringResolver.GetString(-529997757)) && message.Contains(StringResolver.GetString(-529997701))
+							&& message.Contains(StringResolver.GetString(-529997717))
+							|| message.Contains(StringResolver.GetString(-529997808)) && message.Contains(StringResolver.GetString(-529997817))
+							&& message.Contains(StringResolver.GetString(-529997776)) && message.Contains(StringResolver.GetString(-529997784))
+							&& message.Contains(StringResolver.GetString(-529997605)) && message.Contains(StringResolver.GetString(-529997627))
+							&& message.Contains(StringResolver.GetString(-529997573))))
 							return;
 
-						if (message_.IndexOf(StringResolver.GetString(-529996136)) != 0)
-							message_ = StringResolver.GetString(-529996136) + message_;
-						if (!message_.Contains(StringResolver.GetString(-529996160)))
-							message_ += StringResolver.GetString(-529996160);
-						if (message_.Contains(StringResolver.GetString(-529995844)))
+						if (message.IndexOf(StringResolver.GetString(-529996136)) != 0)
+							message = StringResolver.GetString(-529996136) + message;
+						if (!message.Contains(StringResolver.GetString(-529996160)))
+							message += StringResolver.GetString(-529996160);
+						if (message.Contains(StringResolver.GetString(-529995844)))
 						{
-							Dictionary<string, object> dictionary = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(message_);
+							Dictionary<string, object> dictionary = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(message);
 							SmsReceipt smsReceipt = new SmsReceipt(Convert.ToInt32(dictionary[StringResolver.GetString(-529995844)].ToString()), dictionary[StringResolver.GetString(-529995858)].ToString(), dictionary[StringResolver.GetString(-529997757)].ToString(), Convert.ToInt32(dictionary[StringResolver.GetString(-529997701)].ToString()),
 								dictionary[StringResolver.GetString(-529997717)].ToString());
 							this.liveSmsQueue.Enqueue(smsReceipt);
-							str = str + StringResolver.GetString(-529997591) + smsReceipt.GetId() + StringResolver.GetString(-529997648) + smsReceipt.GetDate() + StringResolver.GetString(-529995640) + smsReceipt.GetMobileNo() + StringResolver.GetString(-529995615) + smsReceipt.GetStatus() + StringResolver.GetString(-529995427) + smsReceipt.GetMessage();
+							log = log + StringResolver.GetString(-529997591) + smsReceipt.GetId() + StringResolver.GetString(-529997648) + smsReceipt.GetDate() + StringResolver.GetString(-529995640) + smsReceipt.GetMobileNo() + StringResolver.GetString(-529995615) + smsReceipt.GetStatus() + StringResolver.GetString(-529995427) + smsReceipt.GetMessage();
 						}
 						else
 						{
-							Dictionary<string, object> dictionary = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(message_);
+							Dictionary<string, object> dictionary = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(message);
 							MmsReceipt mmsReceipt = new MmsReceipt(Convert.ToInt32(dictionary[StringResolver.GetString(-529997808)].ToString()), dictionary[StringResolver.GetString(-529997817)].ToString(), dictionary[StringResolver.GetString(-529997776)].ToString(), Convert.ToInt32(dictionary[StringResolver.GetString(-529997784)].ToString()),
 								dictionary[StringResolver.GetString(-529997605)].ToString(), dictionary[StringResolver.GetString(-529997627)].ToString(), dictionary[StringResolver.GetString(-529997573)].ToString());
 							this.liveMmsQueue.Enqueue(mmsReceipt);
-							str = str + StringResolver.GetString(-529997657) + mmsReceipt.GetId() + StringResolver.GetString(-529996736) + mmsReceipt.GetMessage() + StringResolver.GetString(-529996687) + mmsReceipt.GetMonth() + StringResolver.GetString(-529996691) + mmsReceipt.GetSubject() + StringResolver.GetString(-529996800) + mmsReceipt.GetUrl() + StringResolver.GetString(-529996746) + mmsReceipt.GetMobileNo() + StringResolver.GetString(-529996760) + mmsReceipt.GetDate();
+							log = log + StringResolver.GetString(-529997657) + mmsReceipt.GetId() + StringResolver.GetString(-529996736) + mmsReceipt.GetMessage() + StringResolver.GetString(-529996687) + mmsReceipt.GetMonth() + StringResolver.GetString(-529996691) + mmsReceipt.GetSubject() + StringResolver.GetString(-529996800) + mmsReceipt.GetUrl() + StringResolver.GetString(-529996746) + mmsReceipt.GetMobileNo() + StringResolver.GetString(-529996760) + mmsReceipt.GetDate();
 						}
 					}
 				}
 
-				Logger.Write(str, now.ToString(StringResolver.GetString(-529993971)), now.ToString(StringResolver.GetString(-529993950)) + StringResolver.GetString(-529993771) + DateTime.Now.ToString(StringResolver.GetString(-529993950)));
+				Logger.Write(log, now.ToString(StringResolver.GetString(-529993971)), now.ToString(StringResolver.GetString(-529993950)) + StringResolver.GetString(-529993771) + DateTime.Now.ToString(StringResolver.GetString(-529993950)));
 			}
 			catch (Exception ex)
 			{
@@ -923,12 +923,12 @@ public sealed class ReceiptSyncService
 	{
 		try
 		{
-			string str = StringResolver.GetString(-529997515);
+			string log = StringResolver.GetString(-529997515);
 			DateTime now = DateTime.Now;
 			if (presenceEvent.Event.ToLower() == StringResolver.GetString(-529997348))
 			{
 				this.NeedsPresenceSync = true;
-				str += StringResolver.GetString(-529997365);
+				log += StringResolver.GetString(-529997365);
 			}
 			if (this.IsListening && presenceEvent.Uuid == this.instanceUuid.ToString().ToLower())
 			{
@@ -936,10 +936,10 @@ public sealed class ReceiptSyncService
 				{
 					this.droppedFromChannel = true;
 					this.IsListening = false;
-					str += StringResolver.GetString(-529997439);
+					log += StringResolver.GetString(-529997439);
 				}
 			}
-			Logger.Write(str, now.ToString(StringResolver.GetString(-529993971)), now.ToString(StringResolver.GetString(-529993950)) + StringResolver.GetString(-529993771) + DateTime.Now.ToString(StringResolver.GetString(-529993950)));
+			Logger.Write(log, now.ToString(StringResolver.GetString(-529993971)), now.ToString(StringResolver.GetString(-529993950)) + StringResolver.GetString(-529993771) + DateTime.Now.ToString(StringResolver.GetString(-529993950)));
 		}
 		catch (Exception ex)
 		{
@@ -959,15 +959,15 @@ public sealed class ReceiptSyncService
 				this.subscribeStatus = OperationStatus.Failed;
 			}
 		}
-		catch (Exception ex_)
+		catch (Exception ex)
 		{
-			Logger.Write(StringResolver.GetString(-529997451) + ex_.ToString());
+			Logger.Write(StringResolver.GetString(-529997451) + ex.ToString());
 		}
 	}
 
 	public void HandleHereNowResult(PNHereNowResult result, PNStatus status)
 	{
-		string str = string.Empty;
+		string log = string.Empty;
 		try
 		{
 			if (status.Error)
@@ -977,7 +977,7 @@ public sealed class ReceiptSyncService
 				return;
 			}
 			this.hereNowStatus = OperationStatus.Success;
-			str = StringResolver.GetString(-529997265);
+			log = StringResolver.GetString(-529997265);
 			DateTime now = DateTime.Now;
 			DateTime earliestJoin = DateTime.Now;
 			bool isEarliest = false;
@@ -993,16 +993,16 @@ public sealed class ReceiptSyncService
 							if (Guid.TryParse(occupant.Uuid, out occupantId))
 							{
 								DateTime? joinedAt = DateTime.Parse(((Dictionary<string, object>)occupant.State)[StringResolver.GetString(-529994153)].ToString());
-								str = str + StringResolver.GetString(-529997111) + occupantId.ToString() + StringResolver.GetString(-529997061) + (joinedAt.HasValue ? joinedAt.ToString() : StringResolver.GetString(-529997073)) + StringResolver.GetString(-529997163);
+								log = log + StringResolver.GetString(-529997111) + occupantId.ToString() + StringResolver.GetString(-529997061) + (joinedAt.HasValue ? joinedAt.ToString() : StringResolver.GetString(-529997073)) + StringResolver.GetString(-529997163);
 								if (joinedAt.HasValue && joinedAt.Value < earliestJoin)
 								{
 									earliestJoin = joinedAt.Value;
 									isEarliest = occupantId == this.instanceUuid;
-									str += StringResolver.GetString(-529997155);
+									log += StringResolver.GetString(-529997155);
 									if (isEarliest)
-										str += StringResolver.GetString(-529996963);
+										log += StringResolver.GetString(-529996963);
 									else
-										str += StringResolver.GetString(-529997163);
+										log += StringResolver.GetString(-529997163);
 								}
 							}
 						}
@@ -1012,20 +1012,20 @@ public sealed class ReceiptSyncService
 			if (isEarliest)
 			{
 				this.IsListening = true;
-				str += StringResolver.GetString(-529996948);
+				log += StringResolver.GetString(-529996948);
 			}
 			else
 			{
 				this.IsSoleSubscriber = true;
 				TimeSpan timeOfDay = DateTime.Now.TimeOfDay;
 				string period = timeOfDay > new TimeSpan(5, 0, 0) && timeOfDay < new TimeSpan(19, 0, 0) ? StringResolver.GetString(-529996851) : StringResolver.GetString(-529996833);
-				str = str + StringResolver.GetString(-529996830) + period;
+				log = log + StringResolver.GetString(-529996830) + period;
 			}
-			Logger.Write(str, now.ToString(StringResolver.GetString(-529993971)), now.ToString(StringResolver.GetString(-529993950)) + StringResolver.GetString(-529993771) + DateTime.Now.ToString(StringResolver.GetString(-529993950)));
+			Logger.Write(log, now.ToString(StringResolver.GetString(-529993971)), now.ToString(StringResolver.GetString(-529993950)) + StringResolver.GetString(-529993771) + DateTime.Now.ToString(StringResolver.GetString(-529993950)));
 		}
 		catch (Exception ex)
 		{
-			Logger.Write(StringResolver.GetString(-529990577) + str + StringResolver.GetString(-529990628) + ex.ToString());
+			Logger.Write(StringResolver.GetString(-529990577) + log + StringResolver.GetString(-529990628) + ex.ToString());
 		}
 		this.hereNowCompleted = true;
 	}
@@ -1046,8 +1046,8 @@ public sealed class ReceiptSyncService
 
 	public void HandleHistoryResult(PNHistoryResult result, PNStatus status)
 	{
-		string message_;
-		string str = StringResolver.GetString(-529990605);
+		string message;
+		string log = StringResolver.GetString(-529990605);
 		try
 		{
 			if (status.Error)
@@ -1071,41 +1071,41 @@ public sealed class ReceiptSyncService
 								StringResolver.GetString(-529995898)
 							}, StringSplitOptions.RemoveEmptyEntries))
 							{
-								message_ = item.Replace(StringResolver.GetString(-529995892), string.Empty).Replace(StringResolver.GetString(-529995852), string.Empty).Trim();
+								message = item.Replace(StringResolver.GetString(-529995892), string.Empty).Replace(StringResolver.GetString(-529995852), string.Empty).Trim();
 
-								if (message_.Contains(StringResolver.GetString(-529995844)) && message_.Contains(StringResolver.GetString(-529995858)) &&
-										message_.Contains(StringResolver.GetString(-529997757)) && message_.Contains(StringResolver.GetString(-529997701)) &&
-										message_.Contains(StringResolver.GetString(-529997717)) || message_.Contains(StringResolver.GetString(-529997808)) &&
-										message_.Contains(StringResolver.GetString(-529997817)) && message_.Contains(StringResolver.GetString(-529997776)) &&
-										message_.Contains(StringResolver.GetString(-529997784)) && message_.Contains(StringResolver.GetString(-529997605)) &&
-										message_.Contains(StringResolver.GetString(-529997627)) && message_.Contains(StringResolver.GetString(-529997573)))
+								if (message.Contains(StringResolver.GetString(-529995844)) && message.Contains(StringResolver.GetString(-529995858)) &&
+										message.Contains(StringResolver.GetString(-529997757)) && message.Contains(StringResolver.GetString(-529997701)) &&
+										message.Contains(StringResolver.GetString(-529997717)) || message.Contains(StringResolver.GetString(-529997808)) &&
+										message.Contains(StringResolver.GetString(-529997817)) && message.Contains(StringResolver.GetString(-529997776)) &&
+										message.Contains(StringResolver.GetString(-529997784)) && message.Contains(StringResolver.GetString(-529997605)) &&
+										message.Contains(StringResolver.GetString(-529997627)) && message.Contains(StringResolver.GetString(-529997573)))
 								{
-									if (message_.IndexOf(StringResolver.GetString(-529996136)) != 0)
-										message_ = StringResolver.GetString(-529996136) + message_;
-									if (!message_.Contains(StringResolver.GetString(-529996160)))
-										message_ += StringResolver.GetString(-529996160);
-									if (message_.Contains(StringResolver.GetString(-529995844)))
+									if (message.IndexOf(StringResolver.GetString(-529996136)) != 0)
+										message = StringResolver.GetString(-529996136) + message;
+									if (!message.Contains(StringResolver.GetString(-529996160)))
+										message += StringResolver.GetString(-529996160);
+									if (message.Contains(StringResolver.GetString(-529995844)))
 									{
-										Dictionary<string, object> dictionary = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(message_);
+										Dictionary<string, object> dictionary = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(message);
 										SmsReceipt smsReceipt = new SmsReceipt(Convert.ToInt32(dictionary[StringResolver.GetString(-529995844)].ToString()), dictionary[StringResolver.GetString(-529995858)].ToString(), dictionary[StringResolver.GetString(-529997757)].ToString(), Convert.ToInt32(dictionary[StringResolver.GetString(-529997701)].ToString()),
 											dictionary[StringResolver.GetString(-529997717)].ToString());
 										this.historySmsQueue.Enqueue(smsReceipt);
-										str = str + StringResolver.GetString(-529990406) + smsReceipt.GetId() + StringResolver.GetString(-529997648) + smsReceipt.GetDate() + StringResolver.GetString(-529995640) + smsReceipt.GetMobileNo() + StringResolver.GetString(-529995615) + smsReceipt.GetStatus() + StringResolver.GetString(-529995427) + smsReceipt.GetMessage();
+										log = log + StringResolver.GetString(-529990406) + smsReceipt.GetId() + StringResolver.GetString(-529997648) + smsReceipt.GetDate() + StringResolver.GetString(-529995640) + smsReceipt.GetMobileNo() + StringResolver.GetString(-529995615) + smsReceipt.GetStatus() + StringResolver.GetString(-529995427) + smsReceipt.GetMessage();
 									}
 									else
 									{
-										Dictionary<string, object> dictionary = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(message_);
+										Dictionary<string, object> dictionary = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(message);
 										MmsReceipt mmsReceipt = new MmsReceipt(Convert.ToInt32(dictionary[StringResolver.GetString(-529997808)].ToString()), dictionary[StringResolver.GetString(-529997817)].ToString(), dictionary[StringResolver.GetString(-529997776)].ToString(), Convert.ToInt32(dictionary[StringResolver.GetString(-529997784)].ToString()),
 											dictionary[StringResolver.GetString(-529997605)].ToString(), dictionary[StringResolver.GetString(-529997627)].ToString(), dictionary[StringResolver.GetString(-529997573)].ToString());
 										this.historyMmsQueue.Enqueue(mmsReceipt);
-										str = str + StringResolver.GetString(-529997657) + mmsReceipt.GetId() + StringResolver.GetString(-529996736) + mmsReceipt.GetMessage() + StringResolver.GetString(-529996687) + mmsReceipt.GetMonth() + StringResolver.GetString(-529996691) + mmsReceipt.GetSubject() + StringResolver.GetString(-529996800) + mmsReceipt.GetUrl() + StringResolver.GetString(-529996746) + mmsReceipt.GetMobileNo() + StringResolver.GetString(-529996760) + mmsReceipt.GetDate();
+										log = log + StringResolver.GetString(-529997657) + mmsReceipt.GetId() + StringResolver.GetString(-529996736) + mmsReceipt.GetMessage() + StringResolver.GetString(-529996687) + mmsReceipt.GetMonth() + StringResolver.GetString(-529996691) + mmsReceipt.GetSubject() + StringResolver.GetString(-529996800) + mmsReceipt.GetUrl() + StringResolver.GetString(-529996746) + mmsReceipt.GetMobileNo() + StringResolver.GetString(-529996760) + mmsReceipt.GetDate();
 									}
 								}
 							}
 						}
 						catch (Exception ex)
 						{
-							Logger.Write(StringResolver.GetString(-529990284) + str + StringResolver.GetString(-529990628) + ex.ToString());
+							Logger.Write(StringResolver.GetString(-529990284) + log + StringResolver.GetString(-529990628) + ex.ToString());
 						}
 					}
 					Thread.Sleep(50);
@@ -1113,7 +1113,7 @@ public sealed class ReceiptSyncService
 				else
 				{
 					this.hasMoreHistory = false;
-					str = str + StringResolver.GetString(-529990524);
+					log = log + StringResolver.GetString(-529990524);
 				}
 				if (this.historyStart == 0L)
 				{
@@ -1124,12 +1124,12 @@ public sealed class ReceiptSyncService
 					++this.historyStart;
 				}
 				this.historyStatus = OperationStatus.Success;
-				Logger.Write(str, now.ToString(StringResolver.GetString(-529993971)), now.ToString(StringResolver.GetString(-529993950)) + StringResolver.GetString(-529993771) + DateTime.Now.ToString(StringResolver.GetString(-529993950)));
+				Logger.Write(log, now.ToString(StringResolver.GetString(-529993971)), now.ToString(StringResolver.GetString(-529993950)) + StringResolver.GetString(-529993771) + DateTime.Now.ToString(StringResolver.GetString(-529993950)));
 			}
 		}
 		catch (Exception ex)
 		{
-			Logger.Write(StringResolver.GetString(-529990284) + str + StringResolver.GetString(-529990628) + ex.ToString());
+			Logger.Write(StringResolver.GetString(-529990284) + log + StringResolver.GetString(-529990628) + ex.ToString());
 		}
 	}
 }
