@@ -139,8 +139,8 @@ public sealed class ReceiptSyncService
 	public bool RegisterDevice(ref ReceiptDbContext context, ref Pubnub pubnub)
 	{
 		bool registered = false;
-		RegistrationPayload payload = new RegistrationPayload(this.ClientId.ToString(), (string)null, true.ToString());
-		if (this.PublishMessage(this.controlChannel, (object)payload, ref pubnub) == OperationStatus.Success)
+		RegistrationPayload payload = new RegistrationPayload(this.ClientId.ToString(), null, true.ToString());
+		if (this.PublishMessage(this.controlChannel, payload, ref pubnub) == OperationStatus.Success)
 			registered = this.WaitForSetting(ref context);
 		return registered;
 	}
@@ -155,7 +155,7 @@ public sealed class ReceiptSyncService
 			{
 				if (this.pendingSetting.Level != 1 || string.IsNullOrWhiteSpace(this.pendingSetting.Value))
 				{
-					this.pendingSetting = (ConfigSetting)null;
+					this.pendingSetting = null;
 					done = true;
 				}
 				else
@@ -204,7 +204,7 @@ public sealed class ReceiptSyncService
 		{
 			this.subscribeStatus = OperationStatus.Pending;
 			Dictionary<string, object> state = new Dictionary<string, object>();
-			state.Add(StringResolver.GetString(-529994153), (object)dateTime);
+			state.Add(StringResolver.GetString(-529994153), dateTime);
 			pubnub.SetPresenceState().Channels(new string[1] { this.CurrentChannel }).State(state).Async(new PNSetStateResultExt((x, y) => HandleSetStateResult(x, y)));
 
 			timeout = 0;
@@ -541,7 +541,6 @@ public sealed class ReceiptSyncService
 		int count = 0;
 		string log = string.Empty;
 		Logger.Write(StringResolver.GetString(-529995724) + receipts.Count + StringResolver.GetString(-529995738));
-		log = string.Empty;
 		DateTime now = DateTime.Now;
 
 		receipts = receipts.Distinct().ToList();
@@ -608,7 +607,6 @@ public sealed class ReceiptSyncService
 		string log = string.Empty;
 		int count = 0;
 		Logger.Write(StringResolver.GetString(-529995724) + receipts.Count + StringResolver.GetString(-529994854));
-		log = string.Empty;
 		DateTime now = DateTime.Now;
 
 		receipts = receipts.Distinct().ToList();
@@ -630,23 +628,22 @@ public sealed class ReceiptSyncService
 				{
 					Direction = ParameterDirection.Input,
 					Size = buffer.Length,
-					Value = (object)buffer
+					Value = buffer
 				};
-				object[] objArray = new object[11]
+				string sql = string.Concat(new string[]
 				{
-					(object) StringResolver.GetString(-529996560),
-					(object) EscapeSqlLiteral(item.GetMonth()),
-					(object) StringResolver.GetString(-529996427),
-					(object) EscapeSqlLiteral(item.GetSubject()),
-					(object) StringResolver.GetString(-529996445),
-					(object) EscapeSqlLiteral(item.GetMobileNo()),
-					(object) StringResolver.GetString(-529996518),
-					(object) dateTime.ToString(StringResolver.GetString(-529995235)),
-					(object) StringResolver.GetString(-529996518),
-					(object) DateTime.Now.ToString(StringResolver.GetString(-529995235)),
-					(object) StringResolver.GetString(-529996543)
-				};
-				string sql = string.Concat(objArray);
+					StringResolver.GetString(-529996560),
+					EscapeSqlLiteral(item.GetMonth()),
+					StringResolver.GetString(-529996427),
+					EscapeSqlLiteral(item.GetSubject()),
+					StringResolver.GetString(-529996445),
+					EscapeSqlLiteral(item.GetMobileNo()),
+					StringResolver.GetString(-529996518),
+					dateTime.ToString(StringResolver.GetString(-529995235)),
+					StringResolver.GetString(-529996518),
+					DateTime.Now.ToString(StringResolver.GetString(-529995235)),
+					StringResolver.GetString(-529996543)
+				});
 				context.Database.ExecuteSqlCommand(sql, imageParameter);
 			}
 			catch (Exception ex)
@@ -1066,7 +1063,7 @@ public sealed class ReceiptSyncService
 					{
 						try
 						{
-							foreach (string item in Regex.Replace(((object)(pnHistory.Entry)).ToString().ToLower(), StringResolver.GetString(-529995793), string.Empty).Replace(StringResolver.GetString(-529995874), string.Empty).Split(new string[]
+							foreach (string item in Regex.Replace(pnHistory.Entry.ToString().ToLower(), StringResolver.GetString(-529995793), string.Empty).Replace(StringResolver.GetString(-529995874), string.Empty).Split(new string[]
 							{
 								StringResolver.GetString(-529995898)
 							}, StringSplitOptions.RemoveEmptyEntries))
