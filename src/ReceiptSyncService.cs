@@ -48,7 +48,7 @@ public sealed class ReceiptSyncService
 	private long historyStart;
 	public bool IsLegacyMode;
 	public bool IsListening;
-	public bool IsSoleSubscriber;
+	public bool IsStandingAside;
 	private bool hasMoreHistory = true;
 	public bool NeedsPresenceSync = true;
 
@@ -334,7 +334,7 @@ public sealed class ReceiptSyncService
 				{
 				}
 			}
-			else if (this.IsSoleSubscriber)
+			else if (this.IsStandingAside)
 			{
 				OperationStatus status;
 				do
@@ -1013,7 +1013,7 @@ public sealed class ReceiptSyncService
 			}
 			else
 			{
-				this.IsSoleSubscriber = true;
+				this.IsStandingAside = true;
 				TimeSpan timeOfDay = DateTime.Now.TimeOfDay;
 				string period = timeOfDay > new TimeSpan(5, 0, 0) && timeOfDay < new TimeSpan(19, 0, 0) ? StringResolver.GetString(-529996851) : StringResolver.GetString(-529996833);
 				log = log + StringResolver.GetString(-529996830) + period;
