@@ -7,7 +7,7 @@ using System.Net;
 using System.Threading;
 using Xunit;
 
-public sealed class JobTests : IClassFixture<StandIns>, IDisposable
+public sealed class ServiceTests : IClassFixture<StandIns>, IDisposable
 {
     // Each host runs in its own AppDomain, as the service runs in its own process.
     public sealed class TestHost : ServiceHost
@@ -28,7 +28,7 @@ public sealed class JobTests : IClassFixture<StandIns>, IDisposable
     private readonly long logStart;
     private readonly List<TestHost> hosts = new List<TestHost>();
 
-    public JobTests(StandIns standIns)
+    public ServiceTests(StandIns standIns)
     {
         this.logStart = File.Exists(this.logFile) ? new FileInfo(this.logFile).Length : 0;
         StandIns.Execute("DELETE FROM SMSMsg; DELETE FROM SMSFailed; DELETE FROM MMSMsg; UPDATE SystemData SET PNDeliveryReceiptTimeToken = NULL, PNChannelSMSReceipt = '" + this.channel + "'; INSERT INTO SMSMsg (SMSMsgID, Mobile) VALUES (12, '0412345678'); INSERT INTO SMSMsg (SMSMsgID, Mobile) VALUES (13, '0412345679')");
